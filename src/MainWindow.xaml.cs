@@ -533,19 +533,19 @@ namespace Blc300
                 if (currentSelectMode == 0)
                 {
                     RxList[currentSelextRxId].TargetIp = ("0.0.0.0");
-                    RxList[currentSelextRxId].Port = (0);
+                    RxList[currentSelextRxId].TargetPort = (0);
                 }
                 else if (currentSelectMode == TxList.Count + 1)
                 {
                     RxList[currentSelextRxId].TargetIp = (txtTarget.Text);
-                    RxList[currentSelextRxId].Port = Convert.ToInt32(txtPort.Text);
+                    RxList[currentSelextRxId].TargetPort = Convert.ToInt32(txtPort.Text);
                 }
                 else
                 {
                     if (TxList.Count > 0)
                     {
                         RxList[currentSelextRxId].TargetIp = (TxList[(cmbSelect.SelectedIndex - 1 )].Ip);
-                        RxList[currentSelextRxId].Port = (TxList[(cmbSelect.SelectedIndex - 1)].Port);
+                        RxList[currentSelextRxId].TargetPort = (TxList[(cmbSelect.SelectedIndex - 1)].Port);
                     }
                 }
             }
