@@ -218,7 +218,7 @@ namespace Blc300
                 data[38] = (byte)(0);
 
                 data[39] = (byte)(TxList[id].Bitrate);
-                data[40] = (byte)(0);
+                data[40] = (byte)(TxList[id].Gop);
                 data[41] = (byte)(0);
 
                 nSendDataCount = 45;
