@@ -102,11 +102,12 @@ namespace Blc300
         }
 
         /// <summary>
-        /// Closes srv unconditionally, so RcvProcess must have run first.
+        /// Closes srv if RcvProcess opened it, and the socket from Start if there is one.
         /// </summary>
         public void Stop()
         {
-            srv.Close();
+            if (srv != null)
+                srv.Close();
             try
             {
                 if (udp != null)
@@ -245,8 +246,8 @@ namespace Blc300
         //  이벤트 처리 완료되면 다시 StartListening을 호출해서 새로운 요청을 대기해야한다.
         private void Receive(IAsyncResult ar)
         {
-            // Every exception is swallowed. If parse throws, StartListening is skipped and
-            // asynchronous listening stops.
+            // Every exception is swallowed. Listening starts again after each datagram, also when
+            // parse throws.
             try
             {
                 if(udp != null)
@@ -254,9 +255,14 @@ namespace Blc300
                     IPEndPoint ep = new IPEndPoint(IPAddress.Any, PORT_NUMBER);
                     byte[] item = udp.EndReceive(ar, ref ep);
 
-                    parse(item);   
-
-                    StartListening();
+                    try
+                    {
+                        parse(item);
+                    }
+                    finally
+                    {
+                        StartListening();
+                    }
                 }               
             }
             catch (SocketException xc)

@@ -139,6 +139,34 @@ namespace Blc300.Tests
         }
 
         [Fact]
+        public void AsyncListeningGoesOnAfterAFailedReplyAndStopsWithoutRcvProcess()
+        {
+            var records = new BlockingCollection<DeviceRecord>();
+            var receiver = new BroadcastReceiver();
+            receiver.Blc300AddEvent += record =>
+            {
+                if (record.Name == "Broken")
+                    throw new InvalidOperationException("handler failed");
+                records.Add(record);
+            };
+            receiver.Start();
+            try
+            {
+                using var unit = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+                byte[] broken = Reply(0, "00:11:22:33:44:77", "Broken");
+                unit.Send(broken, broken.Length, Program);
+                Assert.Equal("Last", SendUntilRecord(unit, Reply(0, "00:11:22:33:44:99", "Last"), records).Name);
+            }
+            finally
+            {
+                receiver.Stop();
+            }
+            // Stop closed the socket from Start, so it can start again.
+            receiver.Start();
+            receiver.Stop();
+        }
+
+        [Fact]
         public void SendByteToIpSendsTheFirstLenBytesToTheUnit()
         {
             using UdpClient unit = Bind("127.0.0.2");
