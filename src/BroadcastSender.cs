@@ -23,6 +23,7 @@ namespace Blc300
             UdpClient bsender = new UdpClient();       
             IPEndPoint ep = new IPEndPoint(IPAddress.Parse("255.255.255.255"), PORT_NUMBER);
             bsender.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            bsender.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
             byte[] buf = Encoding.UTF8.GetBytes(message);
             bsender.Send(buf, buf.Length, ep);
             bsender.Close();
