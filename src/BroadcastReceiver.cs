@@ -204,7 +204,7 @@ namespace Blc300
                             name_14[i] = buf[47 + i];
                         }
                         name_14[buf[46]] = 0;
-                        string name = Encoding.Default.GetString(name_14).Substring(0, buf[46]);
+                        string name = Encoding.Default.GetString(name_14, 0, buf[46]);
 
                         blc300s[iBlc300Num].Name = String.Copy(name);
 
