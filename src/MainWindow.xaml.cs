@@ -405,7 +405,7 @@ namespace Blc300
             rx.Route = txtGateIp.Text;
             ConvertIpTextToByte(bIP, data, 25);
 
-            int port = Convert.ToInt32(txtPort.Text);
+            int port = rx.Port;
             rx.Port = port;
             data[29] = (byte)(port >> 8);
             data[30] = (byte)(port);
