@@ -828,6 +828,10 @@ namespace Blc300
 
             TxList.Clear();
             RxList.Clear();
+
+            currentSelectType = 0;
+            currentSelextTxId = -1;
+            currentSelextRxId = -1;
         }
         private void btnSearchClick(object sender, RoutedEventArgs e)
         {
