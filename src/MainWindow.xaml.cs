@@ -554,19 +554,21 @@ namespace Blc300
 
         private void TxListClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            if (lstTxList.SelectedIndex < 0) return;
             UpdateTxInfo(TxList[lstTxList.SelectedIndex]);
             currentSelectType = 1;
         }
 
         private void RxListClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            if (lstRxList.SelectedIndex < 0) return;
             UpdateRxInfo(RxList[lstRxList.SelectedIndex]);
             currentSelectType = 2;
         }
 
         private void TxSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (TxList.Count == 0) return;
+            if (TxList.Count == 0 || lstTxList.SelectedIndex < 0) return;
 
             UpdateChangedData();
 
@@ -579,7 +581,7 @@ namespace Blc300
     
         private void RxSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (RxList.Count == 0) return;
+            if (RxList.Count == 0 || lstRxList.SelectedIndex < 0) return;
 
             UpdateChangedData();
             currentSelectType = 2;
@@ -909,6 +911,8 @@ namespace Blc300
 
         private void TxListGotFocus(object sender, System.EventArgs e)
         {
+            if (lstTxList.SelectedIndex < 0) return;
+
             UpdateChangedData();
 
             currentSelectType = 1;
@@ -922,6 +926,8 @@ namespace Blc300
 
         private void RxListGotFocus(object sender, System.EventArgs e)
         {
+            if (lstRxList.SelectedIndex < 0) return;
+
             UpdateChangedData();
 
             currentSelectType = 2;
