@@ -952,7 +952,8 @@ namespace Blc300
 
         private void txtBitrate_LostFocus(object sender, System.EventArgs e)
         {
-            int val = Convert.ToInt32(txtBitrate.Text);
+            // Text that is no number counts as 0, below the range.
+            int.TryParse(txtBitrate.Text, out int val);
 
             if(val < 1 || val > 50)
             {
