@@ -406,7 +406,6 @@ namespace Blc300
             ConvertIpTextToByte(bIP, data, 25);
 
             int port = rx.Port;
-            rx.Port = port;
             data[29] = (byte)(port >> 8);
             data[30] = (byte)(port);
 
