@@ -65,7 +65,7 @@ namespace Blc300
         Thread thRcv;
         int cardnum;
 
-        public void SendSearchMessgae()
+        public void SendSearchMessage()
         {
             byte[] data = new byte[4];
 
@@ -181,7 +181,7 @@ namespace Blc300
 
 
 
-        public void SnedSetCmdByList(int tx, int id) //tx == 0, Rx
+        public void SendSetCmdByList(int tx, int id) //tx == 0, Rx
         {
             byte[] data = new byte[128];
 
@@ -837,7 +837,7 @@ namespace Blc300
         private void btnSearchClick(object sender, RoutedEventArgs e)
         {
             ClearList();
-            SendSearchMessgae();
+            SendSearchMessage();
         }
         public void SendInfoAll() //Link
         {
@@ -849,13 +849,13 @@ namespace Blc300
                 {
                     if(TxList[lstTxList.SelectedIndex].Mode == 1) //multi
                     {
-                        SnedSetCmdByList(0, i);
+                        SendSetCmdByList(0, i);
                     }
                     else 
                     {
                         if (TxList[lstTxList.SelectedIndex].TargetIp.Equals(RxList[i].Ip))
                         {
-                            SnedSetCmdByList(0, i);
+                            SendSetCmdByList(0, i);
                         }                        
                     }
                 }
@@ -866,7 +866,7 @@ namespace Blc300
                 {
                     if (RxList[lstRxList.SelectedIndex].TargetIp.Equals(TxList[i].Ip))
                     {
-                        SnedSetCmdByList(1, i);
+                        SendSetCmdByList(1, i);
                     }
                 }
             }

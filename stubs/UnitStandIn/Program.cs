@@ -120,7 +120,7 @@ namespace UnitStandIn
             return buf;
         }
 
-        // Read at the offsets that the program's SendSetCmd and SnedSetCmdByList write.
+        // Read at the offsets that the program's SendSetCmd and SendSetCmdByList write.
         static void Apply(Unit u, byte[] buf)
         {
             var ip = new IPAddress(new ReadOnlySpan<byte>(buf, 21, 4));
