@@ -22,8 +22,8 @@ namespace Blc300
             InitializeComponent();
 
             currentSelectType = 0;
-            currentSelextTxId = -1;
-            currentSelextRxId = -1;
+            currentSelectTxId = -1;
+            currentSelectRxId = -1;
             currentSelectMode = 0;
 
             sender = new BroadcastSender();
@@ -481,17 +481,17 @@ namespace Blc300
             if (currentSelectType == 1)
             {
                 if (TxList.Count == 0) return;
-                if (currentSelextTxId < 0) return;
+                if (currentSelectTxId < 0) return;
 
-                TxList[currentSelextTxId].Name = txtName.Text;
-                TxList[currentSelextTxId].Ip = txtIp.Text;
-                TxList[currentSelextTxId].Route = txtGateIp.Text;
+                TxList[currentSelectTxId].Name = txtName.Text;
+                TxList[currentSelectTxId].Ip = txtIp.Text;
+                TxList[currentSelectTxId].Route = txtGateIp.Text;
 
-                TxList[currentSelextTxId].Mode = cmbSelect.SelectedIndex;
+                TxList[currentSelectTxId].Mode = cmbSelect.SelectedIndex;
 
                 if (currentSelectMode == 2)
                 {
-                    TxList[currentSelextTxId].TargetIp = txtTarget.Text;
+                    TxList[currentSelectTxId].TargetIp = txtTarget.Text;
                     bFind = true;
                 }
                 else
@@ -500,7 +500,7 @@ namespace Blc300
                     {
                         if (txtIp.Text.Equals(RxList[i].TargetIp))
                         {
-                            TxList[currentSelextTxId].TargetIp = RxList[i].Ip;
+                            TxList[currentSelectTxId].TargetIp = RxList[i].Ip;
                             bFind = true;
                         }
                     }
@@ -508,43 +508,43 @@ namespace Blc300
 
                 if (!bFind)
                 {
-                    TxList[currentSelextTxId].TargetIp = ("0.0.0.0");
+                    TxList[currentSelectTxId].TargetIp = ("0.0.0.0");
                 }
             }
             else
             {
-                if (currentSelextRxId < 0) return;
+                if (currentSelectRxId < 0) return;
                 if (RxList.Count == 0) return;
 
-                RxList[currentSelextRxId].Name = txtName.Text;
-                RxList[currentSelextRxId].Ip = txtIp.Text;
-                RxList[currentSelextRxId].Route = txtGateIp.Text;
+                RxList[currentSelectRxId].Name = txtName.Text;
+                RxList[currentSelectRxId].Ip = txtIp.Text;
+                RxList[currentSelectRxId].Route = txtGateIp.Text;
 
-                RxList[currentSelextRxId].Mode = (0);
+                RxList[currentSelectRxId].Mode = (0);
                 for (i = 0; i < TxList.Count; i++)
                 {
-                    if(RxList[currentSelextRxId].TargetIp.Equals(TxList[i].Ip))
+                    if(RxList[currentSelectRxId].TargetIp.Equals(TxList[i].Ip))
                     {
-                        RxList[currentSelextRxId].Mode = (TxList[i].Mode);
+                        RxList[currentSelectRxId].Mode = (TxList[i].Mode);
                     }
                 }
 
                 if (currentSelectMode == 0)
                 {
-                    RxList[currentSelextRxId].TargetIp = ("0.0.0.0");
-                    RxList[currentSelextRxId].TargetPort = (0);
+                    RxList[currentSelectRxId].TargetIp = ("0.0.0.0");
+                    RxList[currentSelectRxId].TargetPort = (0);
                 }
                 else if (currentSelectMode == TxList.Count + 1)
                 {
-                    RxList[currentSelextRxId].TargetIp = (txtTarget.Text);
-                    RxList[currentSelextRxId].TargetPort = Convert.ToInt32(txtPort.Text);
+                    RxList[currentSelectRxId].TargetIp = (txtTarget.Text);
+                    RxList[currentSelectRxId].TargetPort = Convert.ToInt32(txtPort.Text);
                 }
                 else
                 {
                     if (TxList.Count > 0)
                     {
-                        RxList[currentSelextRxId].TargetIp = (TxList[(cmbSelect.SelectedIndex - 1 )].Ip);
-                        RxList[currentSelextRxId].TargetPort = (TxList[(cmbSelect.SelectedIndex - 1)].Port);
+                        RxList[currentSelectRxId].TargetIp = (TxList[(cmbSelect.SelectedIndex - 1 )].Ip);
+                        RxList[currentSelectRxId].TargetPort = (TxList[(cmbSelect.SelectedIndex - 1)].Port);
                     }
                 }
             }
@@ -572,7 +572,7 @@ namespace Blc300
             UpdateChangedData();
 
             currentSelectType = 1;
-            currentSelextTxId = lstTxList.SelectedIndex;
+            currentSelectTxId = lstTxList.SelectedIndex;
 
             UpdateTxInfo(TxList[lstTxList.SelectedIndex]);
         }
@@ -584,13 +584,13 @@ namespace Blc300
 
             UpdateChangedData();
             currentSelectType = 2;
-            currentSelextRxId = lstRxList.SelectedIndex;
+            currentSelectRxId = lstRxList.SelectedIndex;
             UpdateRxInfo(RxList[lstRxList.SelectedIndex]);
         }
 
         int currentSelectType;
-        int currentSelextTxId;
-        int currentSelextRxId;
+        int currentSelectTxId;
+        int currentSelectRxId;
         int currentSelectMode;
 
         private void TxRxSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -624,8 +624,8 @@ namespace Blc300
                     lblPort.Visibility = Visibility.Visible;
                     txtPort.Visibility = Visibility.Visible;
 
-                    txtTarget.Text = RxList[currentSelextRxId].TargetIp;
-                    txtPort.Text = Convert.ToString(RxList[currentSelextRxId].TargetPort);
+                    txtTarget.Text = RxList[currentSelectRxId].TargetIp;
+                    txtPort.Text = Convert.ToString(RxList[currentSelectRxId].TargetPort);
                 }
                 else if (cmbSelect.SelectedIndex != 0)
                 {
@@ -831,8 +831,8 @@ namespace Blc300
             RxList.Clear();
 
             currentSelectType = 0;
-            currentSelextTxId = -1;
-            currentSelextRxId = -1;
+            currentSelectTxId = -1;
+            currentSelectRxId = -1;
         }
         private void btnSearchClick(object sender, RoutedEventArgs e)
         {
@@ -915,7 +915,7 @@ namespace Blc300
             UpdateChangedData();
 
             currentSelectType = 1;
-            currentSelextTxId = lstTxList.SelectedIndex;
+            currentSelectTxId = lstTxList.SelectedIndex;
 
             if (lstTxList.SelectedIndex >= 0)
             {
@@ -930,7 +930,7 @@ namespace Blc300
             UpdateChangedData();
 
             currentSelectType = 2;
-            currentSelextRxId = lstRxList.SelectedIndex;
+            currentSelectRxId = lstRxList.SelectedIndex;
 
             if (lstRxList.SelectedIndex >= 0)
             {
