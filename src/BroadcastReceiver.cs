@@ -22,7 +22,7 @@ namespace Blc300
         private DeviceRecord[] blc300s;
         public int iBlc300Num { get; set; }
 
-        public bool bEcvWork;
+        public bool bRcvWork;
 
         /// <summary>
         /// Only resets the count. Old records stay in the array and are overwritten in place by
@@ -37,7 +37,7 @@ namespace Blc300
         {
             blc300s = new DeviceRecord[128];
             this.iBlc300Num = 0;       
-            bEcvWork = true;
+            bRcvWork = true;
         }
 
         UdpClient srv;
@@ -46,11 +46,11 @@ namespace Blc300
 
         public void SetRcvProcessStop()
         {
-            bEcvWork = false;
+            bRcvWork = false;
         }
 
         /// <summary>
-        /// Blocks on a synchronous receive loop. Clearing bEcvWork is only checked after the next
+        /// Blocks on a synchronous receive loop. Clearing bRcvWork is only checked after the next
         /// datagram arrives.
         /// </summary>
         public void RcvProcess()
@@ -63,7 +63,7 @@ namespace Blc300
             // 15000 with the sender.
             srv.Client.Bind(ep);
 
-            while (bEcvWork)
+            while (bRcvWork)
             {
                 byte[] item = srv.Receive(ref ep);
 
