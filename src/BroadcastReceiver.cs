@@ -140,10 +140,10 @@ namespace Blc300
         {
             int type;
             string macAdd;
-            byte[] ipv4 = new byte[17];
+            byte[] macBytes = new byte[17];
             byte[] parsingIp = new byte[4];
             int iPort;
-            byte[] name_14 = new byte[128];
+            byte[] nameBytes = new byte[128];
 
             if (buf == null || buf.Length < 47)
                 return;
@@ -160,8 +160,8 @@ namespace Blc300
                         type = 1;
                     else
                         type = 0;
-                    Array.Copy(buf, 4, ipv4, 0, 17);
-                    macAdd = Encoding.Default.GetString(ipv4);
+                    Array.Copy(buf, 4, macBytes, 0, 17);
+                    macAdd = Encoding.Default.GetString(macBytes);
 
                     if (CheckInList(macAdd) != true)
                     {
@@ -171,7 +171,7 @@ namespace Blc300
                             return;
 
                         // Rejects a name length that would overrun the name buffer or the packet.
-                        if (buf[46] >= name_14.Length || 47 + buf[46] > buf.Length)
+                        if (buf[46] >= nameBytes.Length || 47 + buf[46] > buf.Length)
                             return;
 
                         if (blc300s[iBlc300Num] == null)
@@ -201,10 +201,10 @@ namespace Blc300
 
                         for (int i = 0; i < buf[46]; i++)
                         {
-                            name_14[i] = buf[47 + i];
+                            nameBytes[i] = buf[47 + i];
                         }
-                        name_14[buf[46]] = 0;
-                        string name = Encoding.Default.GetString(name_14, 0, buf[46]);
+                        nameBytes[buf[46]] = 0;
+                        string name = Encoding.Default.GetString(nameBytes, 0, buf[46]);
 
                         blc300s[iBlc300Num].Name = String.Copy(name);
 
