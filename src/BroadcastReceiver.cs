@@ -179,7 +179,7 @@ namespace Blc300
                             blc300s[iBlc300Num] = new DeviceRecord();
                         }
 
-                        blc300s[iBlc300Num].MAC = String.Copy(macAdd);
+                        blc300s[iBlc300Num].MAC = macAdd;
                         blc300s[iBlc300Num].Type = type;
 
                         Array.Copy(buf, 21, parsingIp, 0, 4);
@@ -206,7 +206,7 @@ namespace Blc300
                         nameBytes[buf[46]] = 0;
                         string name = Encoding.Default.GetString(nameBytes, 0, buf[46]);
 
-                        blc300s[iBlc300Num].Name = String.Copy(name);
+                        blc300s[iBlc300Num].Name = name;
 
                         // Only type 1 replies carry bitrate and GOP in bytes 39 and 40. Type 0
                         // records keep whatever those fields held before.
