@@ -1,4 +1,3 @@
-using Blc300;
 using System;
 using System.Windows;
 

@@ -1,10 +1,3 @@
-using Blc300;
-using System;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Timers;
-
 namespace Blc300
 {
     /// <summary>
