@@ -264,10 +264,10 @@ namespace Blc300
                     }
                 }               
             }
-            catch (SocketException xc)
+            catch (SocketException)
             {
             }
-            catch (Exception xc)
+            catch (Exception)
             {
             }
         }

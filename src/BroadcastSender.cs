@@ -48,7 +48,6 @@ namespace Blc300
 
         public string GetCardName(int id)
         {
-            NetworkInterface[] adapter = NetworkInterface.GetAllNetworkInterfaces();
             string ip = Dns.GetHostByName(Dns.GetHostName()).AddressList[id].ToString();
             return "[" + ip + "]";
         }
