@@ -70,7 +70,7 @@ namespace Blc300
             // IPv4 주소만 가져오기
             foreach (UnicastIPAddressInformation ip in adapter.GetIPProperties().UnicastAddresses)
             {
-                if (ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                if (ip.Address.AddressFamily == AddressFamily.InterNetwork)
                 {
                     ipAddress = ip.Address.ToString();
                     break;
