@@ -160,19 +160,19 @@ namespace Blc300
 
             for (int i = 0; i < nIpLength; i++)
             {
-                if (pIp[i] == 46)
+                if (pIp[i] == '.')
                 {
                     pByteIp[startPos + nDotCount] = (byte)(value);
                     value = 0;
                     nDotCount++;
                 }
-                else if (pIp[i] == 32)
+                else if (pIp[i] == ' ')
                 {
                     continue;
                 }
                 else
                 {
-                    value = (value * 10) + (pIp[i] - 48);
+                    value = (value * 10) + (pIp[i] - '0');
                 }
             }
 
