@@ -69,10 +69,10 @@ namespace Blc300
         {
             byte[] data = new byte[4];
 
-            data[0] = Convert.ToByte(0x03);
-            data[1] = Convert.ToByte(0x01);
-            data[2] = Convert.ToByte(0x01);
-            data[3] = Convert.ToByte(0x41);
+            data[0] = 0x03;
+            data[1] = 0x01;
+            data[2] = 0x01;
+            data[3] = 0x41;
 
             sender.SendByte(data);
         }
@@ -191,10 +191,10 @@ namespace Blc300
 
             if (tx == 1)
             {
-                data[0] = Convert.ToByte(39);
-                data[1] = Convert.ToByte(0x02);
-                data[2] = Convert.ToByte(0x01);
-                data[3] = Convert.ToByte(0x00);
+                data[0] = 39;
+                data[1] = 0x02;
+                data[2] = 0x01;
+                data[3] = 0x00;
 
                 bIP = Encoding.UTF8.GetBytes(TxList[id].Mac);
 
@@ -215,11 +215,11 @@ namespace Blc300
                 ConvertIpTextToByte(bIP, data, 31);
 
                 data[37] = (byte)(TxList[id].Mode);
-                data[38] = (byte)(0);
+                data[38] = 0;
 
                 data[39] = (byte)(TxList[id].Bitrate);
                 data[40] = (byte)(TxList[id].Gop);
-                data[41] = (byte)(0);
+                data[41] = 0;
 
                 nSendDataCount = 45;
 
@@ -235,10 +235,10 @@ namespace Blc300
             }
             else
             {
-                data[0] = Convert.ToByte(39);
-                data[1] = Convert.ToByte(0x02);
-                data[2] = Convert.ToByte(0x01);
-                data[3] = Convert.ToByte(0x00);
+                data[0] = 39;
+                data[1] = 0x02;
+                data[2] = 0x01;
+                data[3] = 0x00;
 
                 byte[] bByte = Encoding.UTF8.GetBytes(RxList[id].Mac);
 
@@ -264,9 +264,9 @@ namespace Blc300
                 data[36] = (byte)(port);
 
                 data[37] = (byte)(RxList[id].Mode);
-                data[38] = (byte)(0);
-                data[39] = (byte)(0);
-                data[40] = (byte)(0);
+                data[38] = 0;
+                data[39] = 0;
+                data[40] = 0;
 
                 nSendDataCount = 45;
 
@@ -294,10 +294,10 @@ namespace Blc300
 
             bool bFindIp = false;
 
-            data[0] = Convert.ToByte(39);
-            data[1] = Convert.ToByte(0x02);
-            data[2] = Convert.ToByte(0x01);
-            data[3] = Convert.ToByte(0x00);
+            data[0] = 39;
+            data[1] = 0x02;
+            data[2] = 0x01;
+            data[3] = 0x00;
 
             //Macid
             Array.Copy(bIP, 0, data, 4, 17);
@@ -352,14 +352,14 @@ namespace Blc300
 
             tx.Mode = cmbSelect.SelectedIndex;
             data[37] = (byte)(cmbSelect.SelectedIndex);
-            data[38] = (byte)(0);
+            data[38] = 0;
 
             tx.Bitrate = Convert.ToInt32(txtBitrate.Text);
             tx.Gop = Convert.ToInt32(txtGop.Text);
 
             data[39] = (byte)(Convert.ToInt32(txtBitrate.Text));
             data[40] = (byte)(Convert.ToInt32(txtGop.Text));
-            data[41] = (byte)(0);
+            data[41] = 0;
 
             nSendDataCount = 45;
 
@@ -387,10 +387,10 @@ namespace Blc300
 
             byte[] bIP = Encoding.UTF8.GetBytes(txtMac.Text);
 
-            data[0] = Convert.ToByte(39);
-            data[1] = Convert.ToByte(0x02);
-            data[2] = Convert.ToByte(0x01);
-            data[3] = Convert.ToByte(0x00);
+            data[0] = 39;
+            data[1] = 0x02;
+            data[2] = 0x01;
+            data[3] = 0x00;
 
             //Macid
             Array.Copy(bIP, 0, data, 4, 17);
@@ -451,9 +451,9 @@ namespace Blc300
                 data[37] = (byte)TxList[cmbSelect.SelectedIndex - 1].Mode;
             }
 
-            data[38] = (byte)(0);
-            data[39] = (byte)(0);
-            data[40] = (byte)(0);
+            data[38] = 0;
+            data[39] = 0;
+            data[40] = 0;
 
             int nSendDataCount = 45;
 
