@@ -508,7 +508,7 @@ namespace Blc300
 
                 if (!bFind)
                 {
-                    TxList[currentSelectTxId].TargetIp = ("0.0.0.0");
+                    TxList[currentSelectTxId].TargetIp = "0.0.0.0";
                 }
             }
             else
@@ -520,31 +520,31 @@ namespace Blc300
                 RxList[currentSelectRxId].Ip = txtIp.Text;
                 RxList[currentSelectRxId].Route = txtGateIp.Text;
 
-                RxList[currentSelectRxId].Mode = (0);
+                RxList[currentSelectRxId].Mode = 0;
                 for (i = 0; i < TxList.Count; i++)
                 {
                     if(RxList[currentSelectRxId].TargetIp.Equals(TxList[i].Ip))
                     {
-                        RxList[currentSelectRxId].Mode = (TxList[i].Mode);
+                        RxList[currentSelectRxId].Mode = TxList[i].Mode;
                     }
                 }
 
                 if (currentSelectMode == 0)
                 {
-                    RxList[currentSelectRxId].TargetIp = ("0.0.0.0");
-                    RxList[currentSelectRxId].TargetPort = (0);
+                    RxList[currentSelectRxId].TargetIp = "0.0.0.0";
+                    RxList[currentSelectRxId].TargetPort = 0;
                 }
                 else if (currentSelectMode == TxList.Count + 1)
                 {
-                    RxList[currentSelectRxId].TargetIp = (txtTarget.Text);
+                    RxList[currentSelectRxId].TargetIp = txtTarget.Text;
                     RxList[currentSelectRxId].TargetPort = Convert.ToInt32(txtPort.Text);
                 }
                 else
                 {
                     if (TxList.Count > 0)
                     {
-                        RxList[currentSelectRxId].TargetIp = (TxList[(cmbSelect.SelectedIndex - 1 )].Ip);
-                        RxList[currentSelectRxId].TargetPort = (TxList[(cmbSelect.SelectedIndex - 1)].Port);
+                        RxList[currentSelectRxId].TargetIp = TxList[cmbSelect.SelectedIndex - 1].Ip;
+                        RxList[currentSelectRxId].TargetPort = TxList[cmbSelect.SelectedIndex - 1].Port;
                     }
                 }
             }
