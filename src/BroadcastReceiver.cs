@@ -202,7 +202,6 @@ namespace Blc300
                         {
                             nameBytes[i] = buf[47 + i];
                         }
-                        nameBytes[buf[46]] = 0;
                         string name = Encoding.Default.GetString(nameBytes, 0, buf[46]);
 
                         blc300s[iBlc300Num].Name = name;
